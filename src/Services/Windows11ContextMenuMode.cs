@@ -1,0 +1,12 @@
+/*
+ * Names the detected menu style, along with unsupported and conflicting outcomes.
+ */
+namespace ContextMenuManager.Services;
+
+public enum Windows11ContextMenuMode
+{
+    Unsupported,
+    Compact,
+    Classic,
+    Conflict
+}
