@@ -127,7 +127,7 @@ public sealed partial class RegistryMenuScanner
                     var missingComponent = componentPath is not null &&
                                            CommandTargetInspector.IsAbsoluteWindowsPath(componentPath) &&
                                            !File.Exists(componentPath);
-                    var state = missingComponent ? MenuState.MissingTarget : MenuState.Active;
+                    var state = missingComponent ? MenuState.MissingTarget : MenuState.Enabled;
                     var kind = MenuRegistrationKind.ClassicComHandler;
 
                     items.Add(new ContextMenuItem(

@@ -8,5 +8,7 @@ public enum Windows11ContextMenuMode
     Unsupported,
     Compact,
     Classic,
-    Conflict
+    Conflict,
+    ClassicForced,
+    CustomForced
 }

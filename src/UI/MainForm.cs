@@ -972,7 +972,7 @@ public sealed class MainForm : Form
     }
 
     /// <summary>
-    /// Index 4, "other", covers both DynamicComHandler and ExtensionCommand. Index 0, or any index
+    /// Index 4, "other", covers both ModernMenu and SystemManaged. Index 0, or any index
     /// not listed, matches every item.
     /// </summary>
     private bool MatchesKind(ContextMenuItem item)
@@ -982,7 +982,7 @@ public sealed class MainForm : Form
             1 => item.Kind == MenuRegistrationKind.StaticVerb,
             2 => item.Kind == MenuRegistrationKind.Cascade,
             3 => item.Kind == MenuRegistrationKind.ClassicComHandler,
-            4 => item.Kind is MenuRegistrationKind.DynamicComHandler or MenuRegistrationKind.ExtensionCommand,
+            4 => item.Kind is MenuRegistrationKind.ModernMenu or MenuRegistrationKind.SystemManaged,
             _ => true
         };
     }
