@@ -574,7 +574,7 @@ public sealed class RegistryMutationService
     /// Example: a key with a SubCommands or ExtendedSubCommandsKey value, or with a shell subkey,
     /// is Cascade; a key with none of these is StaticVerb. Names are compared ignoring case.
     /// </summary>
-    private static MenuRegistrationKind InferKind(RegistryKeySnapshot snapshot)
+    internal static MenuRegistrationKind InferKind(RegistryKeySnapshot snapshot)
     {
         var hasCascadeValue = snapshot.Values.Any(value =>
             value.Name.Equals("SubCommands", StringComparison.OrdinalIgnoreCase) ||
