@@ -2,6 +2,8 @@
  * Reads the program a shell command line starts, and tells whether a path is an absolute Windows
  * path whose existence can be checked.
  */
+using System;
+
 namespace ContextMenuManager.Services;
 
 public static class CommandTargetInspector
@@ -18,7 +20,7 @@ public static class CommandTargetInspector
                     (path[0] is >= 'A' and <= 'Z' or >= 'a' and <= 'z') &&
                     path[1] == ':' &&
                     path[2] is '\\' or '/';
-        return drive || path.Length > 2 && path.StartsWith(@"\\", System.StringComparison.Ordinal);
+        return drive || path.Length > 2 && path.StartsWith(@"\\", StringComparison.Ordinal);
     }
 
     /// <summary>
@@ -44,6 +46,6 @@ public static class CommandTargetInspector
             token = space < 0 ? text : text.Substring(0, space);
         }
 
-        return string.IsNullOrWhiteSpace(token) ? null : System.Environment.ExpandEnvironmentVariables(token.Trim());
+        return string.IsNullOrWhiteSpace(token) ? null : Environment.ExpandEnvironmentVariables(token.Trim());
     }
 }
