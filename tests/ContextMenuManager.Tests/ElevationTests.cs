@@ -21,7 +21,7 @@ public sealed class ElevationTests
     {
         using var registry = new TestRegistry();
         TestRegistry.AddVerb(Registry.LocalMachine, @"*\shell\Hash", "hash.exe", ("MUIVerb", "计算哈希"));
-        var writer = new RegistryMutationService(new BackupStore(registry.Paths), new ManagedStateStore(registry.Paths), registry.Paths);
+        var writer = registry.Writer;
 
         var toggle = await writer.ExecuteElevatedRequestAsync(Request(ElevatedOperationKind.Toggle), CancellationToken.None);
 

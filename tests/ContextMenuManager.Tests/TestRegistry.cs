@@ -22,13 +22,12 @@ internal sealed class TestRegistry : IDisposable
             throw new InvalidOperationException("Run the tests through the README's command, which gives them a throwaway registry.");
         Wipe();
         Paths = AppPaths.CreateAtRoot(Path.Combine(Path.GetTempPath(), "cmm-tests", Guid.NewGuid().ToString("N")));
-        StateStore = new ManagedStateStore(Paths);
-        Scanner = new RegistryMenuScanner(StateStore);
-        Writer = new RegistryMutationService(new BackupStore(Paths), StateStore, Paths);
+        var stateStore = new ManagedStateStore(Paths);
+        Scanner = new RegistryMenuScanner(stateStore);
+        Writer = new RegistryMutationService(new BackupStore(Paths), stateStore, Paths);
     }
 
     public AppPaths Paths { get; }
-    public ManagedStateStore StateStore { get; }
     public RegistryMenuScanner Scanner { get; }
     public RegistryMutationService Writer { get; }
 
