@@ -81,20 +81,21 @@ public sealed class ManagedStateStore
         try
         {
             // The change is applied to a fresh read taken inside the file lock rather than to the
-            // cache, so edits another process made since the last read are kept.
-            var latest = await Task.Run(() =>
+            // cache, so edits another process made since the last read are kept. The signature is
+            // taken before the lock is released, so it belongs to the state saved here.
+            var (latest, signature) = await Task.Run(() =>
             {
                 using var fileLock = AcquireFileLock(cancellationToken);
                 var state = LoadFromDisk();
                 update(state);
                 SaveToDisk(state);
-                return state;
+                return (state, GetSignature());
             }, cancellationToken);
 
             lock (_sync)
             {
                 _managedDisabledItems = latest;
-                _loadedSignature = GetSignature();
+                _loadedSignature = signature;
             }
         }
         finally
