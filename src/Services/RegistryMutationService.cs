@@ -172,7 +172,8 @@ public sealed class RegistryMutationService
         // Captured before anything changes, so the catch block can put the state store back as it
         // was.
         var originallyManaged = _stateStore.IsManagedDisabled(item.Id);
-        var originallyDisabled = false;
+        // Stays null until the key has been read, so a failure before that writes nothing back.
+        bool? originallyDisabled = null;
         RegistryKey? baseKey = null;
 
         try
@@ -261,10 +262,11 @@ public sealed class RegistryMutationService
         }
         catch (Exception exception)
         {
-            // Rollback on any exception: LegacyDisable returns to its pre-write presence and the
-            // managed record to its original state. The message says whether both steps succeeded.
-            var registryRestored = baseKey is not null &&
-                TryRestoreLegacyDisable(baseKey, item.RegistryPath, originallyDisabled);
+            // Rollback on any exception: LegacyDisable returns to its pre-write presence, when that
+            // was read, and the managed record to its original state. The message says whether
+            // both steps succeeded.
+            var registryRestored = baseKey is not null && (originallyDisabled is null ||
+                TryRestoreLegacyDisable(baseKey, item.RegistryPath, originallyDisabled.Value));
             var stateRestored = await TryRestoreManagedStateAsync(item.Id, originallyManaged, operationId);
             var status = registryRestored && stateRestored
                 ? "已恢复操作前状态。"
@@ -287,7 +289,8 @@ public sealed class RegistryMutationService
         string? undoBackupPath = null;
         var operationId = Guid.NewGuid();
         var originallyManaged = _stateStore.IsManagedDisabled(snapshot.ItemId);
-        var currentDisabled = false;
+        // Stays null until the key has been read, so a failure before that writes nothing back.
+        bool? currentDisabled = null;
         RegistryKey? baseKey = null;
 
         try
@@ -356,10 +359,10 @@ public sealed class RegistryMutationService
         }
         catch (Exception exception)
         {
-            // On failure the key returns to the state found before this restore, not to the
-            // snapshot's state.
-            var registryRestored = baseKey is not null &&
-                TryRestoreLegacyDisable(baseKey, snapshot.RegistryPath, currentDisabled);
+            // On failure the key returns to the state found before this restore, when that was
+            // read, not to the snapshot's state.
+            var registryRestored = baseKey is not null && (currentDisabled is null ||
+                TryRestoreLegacyDisable(baseKey, snapshot.RegistryPath, currentDisabled.Value));
             var stateRestored = await TryRestoreManagedStateAsync(snapshot.ItemId, originallyManaged, operationId);
             var status = registryRestored && stateRestored
                 ? "已恢复本次恢复操作前的状态。"
