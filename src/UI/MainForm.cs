@@ -541,15 +541,17 @@ public sealed class MainForm : Form
     /// <summary>
     /// Cancels and disposes any earlier scan source before creating a new linked one, so only the
     /// newest scan can finish and update the grid. The status text set in try or catch is handed
-    /// back through SetBusy in finally and stays on screen. An OperationCanceledException that did
-    /// not come from this scan's token falls through to the general error dialog.
+    /// back through SetBusy in finally and stays on screen; a scan that a newer one replaced leaves
+    /// the status and busy state to that newer scan. An OperationCanceledException that did not
+    /// come from this scan's token falls through to the general error dialog.
     /// </summary>
     private async Task RefreshItemsAsync()
     {
         _scanCancellation?.Cancel();
         _scanCancellation?.Dispose();
-        _scanCancellation = CancellationTokenSource.CreateLinkedTokenSource(_lifetimeCancellation.Token);
-        CancellationToken cancellationToken = _scanCancellation.Token;
+        CancellationTokenSource scanCancellation = CancellationTokenSource.CreateLinkedTokenSource(_lifetimeCancellation.Token);
+        _scanCancellation = scanCancellation;
+        CancellationToken cancellationToken = scanCancellation.Token;
 
         SetBusy(true, "正在扫描静态菜单和经典扩展…");
         try
@@ -567,7 +569,10 @@ public sealed class MainForm : Form
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
-            _statusLabel.Text = "扫描已取消";
+            if (_scanCancellation == scanCancellation)
+            {
+                _statusLabel.Text = "扫描已取消";
+            }
         }
         catch (Exception ex)
         {
@@ -580,7 +585,10 @@ public sealed class MainForm : Form
         }
         finally
         {
-            SetBusy(false, _statusLabel.Text ?? "就绪");
+            if (_scanCancellation == scanCancellation)
+            {
+                SetBusy(false, _statusLabel.Text ?? "就绪");
+            }
         }
     }
 
@@ -686,8 +694,9 @@ public sealed class MainForm : Form
 
     /// <summary>
     /// Does nothing unless a row is selected and the button is enabled. The confirmation defaults
-    /// to Cancel. On success the rescan reselects the first row, which recomputes the button. The
-    /// rescan also handles busy state, since this method never calls SetBusy itself.
+    /// to Cancel. On success the rescan reselects the first row, which recomputes the button; once
+    /// confirmed, every exit also recomputes it from the selected row in finally, so a failed
+    /// toggle can be retried. The rescan also handles busy state, since this method never calls SetBusy itself.
     /// </summary>
     private async Task ToggleSelectedItemAsync()
     {
@@ -737,6 +746,10 @@ public sealed class MainForm : Form
         {
             _statusLabel.Text = "操作失败";
             MessageBox.Show("操作没有完成。\n\n" + ex.Message, "操作失败", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+        finally
+        {
+            ShowSelectedItem();
         }
     }
 
