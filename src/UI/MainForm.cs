@@ -696,7 +696,8 @@ public sealed class MainForm : Form
     /// Does nothing unless a row is selected and the button is enabled. The confirmation defaults
     /// to Cancel. On success the rescan reselects the first row, which recomputes the button; once
     /// confirmed, every exit also recomputes it from the selected row in finally, so a failed
-    /// toggle can be retried. The rescan also handles busy state, since this method never calls SetBusy itself.
+    /// toggle can be retried. The rescan also handles busy state, since this method never calls
+    /// SetBusy itself.
     /// </summary>
     private async Task ToggleSelectedItemAsync()
     {
