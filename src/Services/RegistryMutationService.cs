@@ -551,11 +551,11 @@ public sealed class RegistryMutationService
     /// cut short, then reloads the store. Any failure, including one during the reload, yields
     /// false, which the callers report as incomplete recovery.
     /// </summary>
-    private async Task<bool> TryRestoreManagedStateAsync(string itemId, bool @managed, Guid operationId)
+    private async Task<bool> TryRestoreManagedStateAsync(string itemId, bool managed, Guid operationId)
     {
         try
         {
-            await SynchronizeManagedStateAsync(itemId, @managed, operationId, CancellationToken.None);
+            await SynchronizeManagedStateAsync(itemId, managed, operationId, CancellationToken.None);
             _stateStore.Reload();
             return true;
         }
