@@ -48,10 +48,10 @@ namespace ContextMenuManager
                 Application.SetCompatibleTextRenderingDefault(false);
                 var stateStore = new ManagedStateStore(appPaths);
                 var backupStore = new BackupStore(appPaths);
-                var classic = new RegistryMenuScanner(stateStore);
+                var scanner = new RegistryMenuScanner(stateStore);
                 var writer = new RegistryMutationService(backupStore, stateStore, appPaths);
                 var win11 = new Windows11ContextMenuService(appPaths);
-                Application.Run(new UI.MainForm(classic, writer, win11, appPaths));
+                Application.Run(new UI.MainForm(scanner, writer, win11, appPaths));
             }
         }
 
