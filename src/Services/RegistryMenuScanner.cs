@@ -215,8 +215,8 @@ public sealed partial class RegistryMenuScanner
     private static string GetPresentationLocation()
     {
         var build = Environment.OSVersion.Version.Build;
-        // Builds below 22000 get the classic-menu label.
-        if (build < 22000) return "经典右键菜单";
+        // Builds before the first Windows 11 build get the classic-menu label.
+        if (build < Windows11ContextMenuService.FirstWindows11Build) return "经典右键菜单";
         // Windows 11 会把大量传统 Shell 扩展放进“显示更多选项”。这里不能
         // 无条件断言所有旧菜单项一定在隐藏菜单里，因为个别菜单也会直接显示。
         return "通常在“显示更多选项”";

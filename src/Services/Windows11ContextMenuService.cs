@@ -16,7 +16,7 @@ public sealed class Windows11ContextMenuService
 {
     private const string ClsidPath = @"Software\Classes\CLSID\{86ca1aa0-34aa-4e8b-a509-50c905bae2a2}";
     private const string ServerPath = ClsidPath + @"\InprocServer32";
-    private const int FirstWindows11Build = 22000;
+    internal const int FirstWindows11Build = 22000;
     private readonly BackupStore _backupStore;
 
     public Windows11ContextMenuService(AppPaths appPaths)
